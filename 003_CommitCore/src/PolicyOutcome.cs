@@ -1,0 +1,12 @@
+using System.Text.Json;
+
+namespace Commit.Core;
+
+/// <summary>
+/// Whether a policy envelope was applied or ignored.
+/// </summary>
+public enum PolicyOutcome
+{
+    Applied,
+    Ignored,
+}
