@@ -59,3 +59,6 @@ public sealed record CoalescedEvent(
     string WindowStart,
     string WindowEnd,
     int Count);
+
+/// <summary>The platform an enrollment names, sent lowercased.</summary>
+public enum Platform { Windows, Linux }

@@ -43,3 +43,12 @@ public sealed class HttpClientTransport : IHttpTransport
         }
     }
 }
+
+/// <summary>
+/// Sends one request and hands back the response as a value; DeviceApi talks to the server only
+/// through this, so tests can put a fake in its place.
+/// </summary>
+public interface IHttpTransport
+{
+    Task<HttpResponse> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken = default);
+}

@@ -248,10 +248,10 @@ public sealed class ProtectionEngine
             events.Record("protection_disabled", detail, seq: Client.State.Client?.HighestPolicySeq, now: now);
         }
         return new WindowsCapabilities(environment.OsVersion,
-            protectionEnabled: running,
-            appMonitorRunning: environment.AppMonitorRunning,
-            appMonitorRequired: environment.AppMonitorRunning,
-            filterRemovedAt: FilterLostAt);
+            FilterActive: running,
+            AppMonitorPermitted: environment.AppMonitorRunning,
+            AppMonitorRunning: environment.AppMonitorRunning,
+            FilterRevokedAt: FilterLostAt);
     }
 
     bool NeedsPublish(EffectivePolicy policy)

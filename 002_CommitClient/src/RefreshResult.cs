@@ -5,3 +5,5 @@ namespace Commit.Client;
 /// policy_seq (which re-anchors the agent's receipt baseline, §6.8.6).
 /// </summary>
 public sealed record RefreshResult(RefreshOutcome Outcome, long PolicySeq);
+
+public enum RefreshOutcome { Applied, Unchanged, Ignored }
