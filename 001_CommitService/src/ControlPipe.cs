@@ -11,10 +11,9 @@ public static class ControlPipe
 {
     public static async Task ServeAsync(string pipeName, ServiceRunner service, CancellationToken stop)
     {
-        while (!stop.IsCancellationRequested)
+        var pipe = Listen(pipeName);
+        while (true)
         {
-            var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             try
             {
                 await pipe.WaitForConnectionAsync(stop);
@@ -24,9 +23,15 @@ public static class ControlPipe
                 await pipe.DisposeAsync();
                 break;
             }
-            _ = AnswerAsync(pipe, service);
+            // The next instance listens before this one is answered, so a caller right behind is not turned away.
+            var connected = pipe;
+            pipe = Listen(pipeName);
+            _ = AnswerAsync(connected, service);
         }
     }
+
+    private static NamedPipeServerStream Listen(string pipeName) => new(pipeName, PipeDirection.InOut,
+        NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
 
     private static async Task AnswerAsync(NamedPipeServerStream pipe, ServiceRunner service)
     {
