@@ -74,22 +74,13 @@ public sealed class ServiceRunner
         installDirectory = options.InstallDirectory is { Length: > 0 } directory ? directory : AppContext.BaseDirectory;
         // Empty means not configured: the requests then fail as transport errors and the service idles.
         BaseUrl = Uri.TryCreate(options.ApiBaseUrl, UriKind.Absolute, out var url) ? url : new Uri("http://unconfigured.invalid/");
-        ProtectionClient? client = null;
-        var api = new DeviceApi(new DeviceApiConfiguration(BaseUrl, ClientBuild.Name), new HttpClientTransport(http),
-            () => client?.Identity?.DeviceToken);
-        client = new ProtectionClient(api, new FileStateStore(Path.Combine(dataDirectory, "state.json")),
-            new PinnedKeys(options.PolicyKeys, options.ReleaseKeys, options.UpdateKeys), ClientBuild.Name,
-            tokens: new PlainFileTokenStore(Path.Combine(dataDirectory, "device-token")));
-        Client = client;
-        var cache = new FileBlocklistCache(Path.Combine(dataDirectory, "blocklists"));
         Filter = new DnsFilter(options, dataDirectory);
-        Engine = new ProtectionEngine(client, new RuleSetLoader(api, cache), Filter,
-            new EventOutbox(Path.Combine(dataDirectory, "outbox.json")), new WindowsHost(() => Filter.Bound), cache);
+        Join();
     }
 
     public Uri BaseUrl { get; }
-    public ProtectionClient Client { get; }
-    public ProtectionEngine Engine { get; }
+    public ProtectionClient Client { get; private set; }
+    public ProtectionEngine Engine { get; private set; }
     public DnsFilter Filter { get; }
 
     public static void Log(string message) => Console.WriteLine($"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss} {message}");
@@ -126,11 +117,30 @@ public sealed class ServiceRunner
 
     public void Stop() => stop.Cancel();
 
+    // The client reads the state file once, so an unenrolled service joins anew before each tick:
+    // `enroll` run beside it (as the tray does) is then picked up rather than overwritten.
+    [System.Diagnostics.CodeAnalysis.MemberNotNull(nameof(Client), nameof(Engine))]
+    private void Join()
+    {
+        ProtectionClient? client = null;
+        var api = new DeviceApi(new DeviceApiConfiguration(BaseUrl, ClientBuild.Name), new HttpClientTransport(http),
+            () => client?.Identity?.DeviceToken);
+        client = new ProtectionClient(api, new FileStateStore(Path.Combine(dataDirectory, "state.json")),
+            new PinnedKeys(options.PolicyKeys, options.ReleaseKeys, options.UpdateKeys), ClientBuild.Name,
+            tokens: new PlainFileTokenStore(Path.Combine(dataDirectory, "device-token")));
+        Client = client;
+        var cache = new FileBlocklistCache(Path.Combine(dataDirectory, "blocklists"));
+        Engine = new ProtectionEngine(client, new RuleSetLoader(api, cache), Filter,
+            new EventOutbox(Path.Combine(dataDirectory, "outbox.json")), new WindowsHost(() => Filter.Bound), cache);
+    }
+
     public async Task<TickReport> TickAsync()
     {
         await gate.WaitAsync();
         try
         {
+            if (Client.Identity is null)
+                Join();
             lastReport = await Engine.TickAsync();
             lastTickAt = DateTimeOffset.UtcNow;
             // The first completed tick proves this build runs.
