@@ -73,8 +73,7 @@ public sealed class StatusPopup : Form
         enroll.Text = tray.NeedsInstaller ? "Install and enroll" : "Enroll";
         enroll.Enabled = !tray.Busy;
         // Kept in the corner above the tray as the content grows and shrinks.
-        var area = Screen.PrimaryScreen.WorkingArea;
-        if (Visible)
+        if (Visible && Screen.PrimaryScreen.WorkingArea is var area)
             Location = new Point(area.Right - Width - 8, area.Bottom - Height - 8);
     }
 
