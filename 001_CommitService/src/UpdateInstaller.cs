@@ -212,6 +212,10 @@ public sealed class UpdateInstaller(
             // ApplyAsync turns it into its own UpdateException.
             return "it would not start: " + e.Message;
         }
+        // Both streams are drained while the child runs, so output beyond a pipe's buffer cannot
+        // block it; stdout is not kept.
+        _ = process.StandardOutput.ReadToEndAsync(CancellationToken.None);
+        var stderrText = process.StandardError.ReadToEndAsync(CancellationToken.None);
         // One token carries both the caller's cancellation and the 60-second limit, so either
         // lands in the same catch and reports "it did not finish".
         using var timer = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -231,7 +235,7 @@ public sealed class UpdateInstaller(
         {
             return null;
         }
-        var stderr = (await process.StandardError.ReadToEndAsync(CancellationToken.None).ConfigureAwait(false)).Trim();
+        var stderr = (await stderrText.ConfigureAwait(false)).Trim();
         // E.g. exit code 3 with stderr "bad config" gives "exit 3 bad config"; with empty stderr
         // the trailing space is trimmed, leaving "exit 3".
         return $"exit {process.ExitCode} {stderr}".Trim();
@@ -272,9 +276,10 @@ public sealed class UpdateInstaller(
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
-                // Files already put in are behind their ".old" pair and can be undone
-                // by UpdateGuard like any other. Saying which file refused is the
+                // No pending record is written for a swap that failed, so files already put in
+                // are moved back from their ".old" pair here. Saying which file refused is the
                 // whole usefulness of this message.
+                UpdateGuard.RollBack(this.installDirectory, log);
                 throw new UpdateException($"could not replace {relative} after {copied} files: {e.Message}", e);
             }
         }
@@ -419,7 +424,7 @@ public static class UpdateGuard
     /// file at a time because a file the new build ships for the first time has no
     /// predecessor, and is simply left.
     /// </summary>
-    private static bool RollBack(string installDirectory, Action<string> log)
+    internal static bool RollBack(string installDirectory, Action<string> log)
     {
         var restored = 0;
         foreach (var old in Directory.EnumerateFiles(installDirectory, "*.old", SearchOption.AllDirectories))

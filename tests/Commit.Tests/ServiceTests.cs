@@ -1,7 +1,10 @@
 using System.Diagnostics;
+using System.Formats.Tar;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using Commit.Client;
+using Commit.Core;
 using Commit.Service;
 
 namespace Commit.Tests;
@@ -125,6 +128,45 @@ public sealed class ServiceTests(Backend backend) : IClassFixture<Backend>
         Assert.False(UpdateGuard.OnStart(data, install, 2, _ => { }));
         Assert.True(UpdateGuard.OnStart(data, install, 2, _ => { }));
         Assert.Equal("old", File.ReadAllText(Path.Combine(install, "Commit.Service.dll")));
+    }
+
+    [Fact]
+    public async Task UpdateInstallerTakesABuildWhoseSelfTestWritesMoreThanAPipeHolds()
+    {
+        var install = Directory.CreateTempSubdirectory().FullName;
+        var archive = Pack(("Commit.Service", "#!/bin/sh\nhead -c 100000 /dev/zero\nhead -c 100000 /dev/zero >&2\n"));
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+        Assert.True(await new UpdateInstaller(install, Directory.CreateTempSubdirectory().FullName, _ => { }).ApplyAsync(Build2, archive, limit.Token));
+    }
+
+    [Fact]
+    public async Task UpdateInstallerPutsTheOldFilesBackWhenTheSwapFailsPartway()
+    {
+        var install = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(install, "Commit.Service"), "old");
+        // A folder where the build has a file: that copy fails after Commit.Service was replaced.
+        Directory.CreateDirectory(Path.Combine(install, "lib", "x"));
+        var archive = Pack(("Commit.Service", "#!/bin/sh\n"), ("lib/x", "new"));
+        var installer = new UpdateInstaller(install, Directory.CreateTempSubdirectory().FullName, _ => { });
+        await Assert.ThrowsAsync<UpdateException>(() => installer.ApplyAsync(Build2, archive, CancellationToken.None));
+        Assert.Equal("old", File.ReadAllText(Path.Combine(install, "Commit.Service")));
+    }
+
+    private static readonly VerifiedUpdate Build2 = new("dev-1", "linux", 2, "b2", "/b2.tar.gz", "00", 1);
+
+    private static string Pack(params (string Path, string Text)[] files)
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        foreach (var (path, text) in files)
+        {
+            var full = Path.Combine(folder, "app", path);
+            Directory.CreateDirectory(Path.GetDirectoryName(full)!);
+            File.WriteAllText(full, text);
+        }
+        var archive = folder + ".tar.gz";
+        using (var gzip = new GZipStream(File.Create(archive), CompressionLevel.Fastest))
+            TarFile.CreateFromDirectory(folder, gzip, false);
+        return archive;
     }
 
     private static byte[] Query(string name)
