@@ -308,11 +308,12 @@ public sealed class ProtectionEngine
                 report.EventsSent += batch.Count;
             }
             catch (ApiException e) when
-                (e.Status is >= 400 and < 500 and not 429)
+                (e.Status is >= 400 and < 500 and not 429 and not 401 and not 403)
             {
                 // The server refused these deterministically; retrying verbatim
                 // can only be refused too. 429 is the other way round: it is
-                // worth keeping for a cooler tick.
+                // worth keeping for a cooler tick. 401 and 403 concern the device's
+                // credentials, not the batch, which is kept until the device authenticates again.
                 Outbox.RemoveFirst(batch.Count);
                 Failed(report, "events", e);
                 break;

@@ -40,12 +40,12 @@ public sealed class Backend : IDisposable
         FirstTick = Service.TickAsync().Result;
     }
 
-    public ServiceRunner NewService()
+    public ServiceRunner NewService(string? data = null)
     {
         var options = Program.LoadOptions(Path.Combine(AppContext.BaseDirectory, "appsettings.json"));
         options.ApiBaseUrl = Url;
         options.DnsListen = "127.0.0.1:0";
-        var data = Path.Combine(Path.GetTempPath(), "commit-tests-" + Guid.NewGuid().ToString("N"));
+        data ??= Path.Combine(Path.GetTempPath(), "commit-tests-" + Guid.NewGuid().ToString("N"));
         return new ServiceRunner(options, data);
     }
 
@@ -128,6 +128,19 @@ public sealed class ServiceTests(Backend backend) : IClassFixture<Backend>
         Assert.False(UpdateGuard.OnStart(data, install, 2, _ => { }));
         Assert.True(UpdateGuard.OnStart(data, install, 2, _ => { }));
         Assert.Equal("old", File.ReadAllText(Path.Combine(install, "Commit.Service.dll")));
+    }
+
+    [Fact]
+    public async Task EventsRefusedForAnUnknownTokenStayInTheOutbox()
+    {
+        var data = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(data, "state.json"),
+            """{"identity":{"device_id":"dev_x","installation_id":"i","device_token":"revoked"},"client":{"device_id":"dev_x","installation_id":"i"}}""");
+        var service = backend.NewService(data);
+        var queued = new CoalescedEvent("blocked", "dns", "gambling", 1, "2026-01-01T00:00:00Z", "2026-01-01T00:05:00Z", 1);
+        service.Engine.Outbox.Append([queued]);
+        Assert.True((await service.TickAsync()).Unauthenticated);
+        Assert.Contains(queued, service.Engine.Outbox.Pending());
     }
 
     [Fact]
