@@ -363,10 +363,11 @@ public sealed class TrayContext : ApplicationContext
         }
 
         // Registering runs before the hand-over so the login item names the
-        // installed copy.
+        // installed copy; a failure stays in this copy so its message shows.
         RegisterAtLogin();
         await RefreshAsync();
-        HandOverToInstalledCopy();
+        if (ErrorText is null)
+            HandOverToInstalledCopy();
     }
 
     /// <summary>The install script in the folder above this copy, or null when there is none.</summary>
