@@ -102,7 +102,21 @@ public static class CommitCore
     };
 
     /// Native core version string.
-    public static string Version => Marshal.PtrToStringUTF8(NativeCore.Version()) ?? "";
+    public static string Version
+    {
+        get
+        {
+            var pointer = NativeCore.Version();
+            try
+            {
+                return Marshal.PtrToStringUTF8(pointer) ?? "";
+            }
+            finally
+            {
+                NativeCore.StringFree(pointer);
+            }
+        }
+    }
 
     /// Verifies and applies a device policy envelope. Returns the possibly
     /// updated state and whether it was applied or ignored.

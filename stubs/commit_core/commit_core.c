@@ -145,9 +145,9 @@ done:
     return error;
 }
 
-const char *commit_core_version(void)
+char *commit_core_version(void)
 {
-    return "commit_core stand-in 1.0";
+    return strdup("commit_core stand-in 1.0");
 }
 
 void commit_core_string_free(char *pointer)
