@@ -1,7 +1,7 @@
 /*
  * STAND-IN for the native verification library that Commit.Core (NativeCore.cs) imports as
  * "commit_core". The real library cannot be had here; this one does the same checks with OpenSSL
- * and cJSON, and answers with the JSON that Commit.Core.Generated.cs parses:
+ * and cJSON, and answers with the JSON that CommitCore.cs parses:
  * {"ok":true,...} or {"ok":false,"error":NAME,...}. Build: make -C stubs/commit_core.
  *
  * Envelope layout (every signed document):
