@@ -1,9 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net.Http.Json;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
-using Commit.Core;
-
 namespace Commit.Client;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Net.Http.Headers;
-
 namespace Commit.Client;
 
 public sealed class HttpClientTransport : IHttpTransport

@@ -1,5 +1,3 @@
-using Commit.Core;
-
 namespace Commit.Client;
 
 /// Download-per-referenced-version flow for rule sets: cached versions are
