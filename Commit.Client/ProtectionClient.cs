@@ -69,7 +69,7 @@ public sealed class ProtectionClient
         var result = await Api.EnrollAsync(code, platform, name, installationId).ConfigureAwait(false);
         var identity = new DeviceIdentity(result.DeviceId, installationId, result.DeviceToken);
         State.Identity = identity;
-        State.Client = new Commit.Core.ClientState(result.DeviceId, installationId);
+        State.Client = new ClientState(result.DeviceId, installationId);
         // A fresh enrollment starts with the lock engaged even if a previous enrollment had been
         // offline-released.
         State.OfflineReleasedAt = null;

@@ -21,9 +21,8 @@ public static class SelfTest
 {
     public static int Run(TextWriter output, TextWriter error)
     {
-        foreach (var check in Checks())
+        foreach (var (name, action) in Checks())
         {
-            var (name, action) = check;
             try
             {
                 action();

@@ -411,7 +411,7 @@ public static class UpdateGuard
         var record = Read(dataDirectory);
         // Only a record for this very build is cleared; a record for another build is left for
         // OnStart.
-        if (record is not null && record.Value.Item1 == currentBuild)
+        if (record is not null && record.Value.Pending == currentBuild)
         {
             Clear(dataDirectory);
             CleanUp(installDirectory);

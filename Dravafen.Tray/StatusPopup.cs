@@ -67,7 +67,7 @@ public sealed class StatusPopup : Form
         headline.Text = tray.Headline;
         Show(commitment, tray.CommitmentLine);
         Show(categories, tray.CategoriesLine);
-        diagnostics.Text = string.Join(System.Environment.NewLine, tray.Diagnostics);
+        diagnostics.Text = string.Join(Environment.NewLine, tray.Diagnostics);
         Show(error, tray.ErrorText);
         enrollment.Visible = tray.NeedsInstaller || tray.Status is not { Enrolled: true };
         enroll.Text = tray.NeedsInstaller ? "Install and enroll" : "Enroll";

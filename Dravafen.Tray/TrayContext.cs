@@ -450,11 +450,11 @@ public sealed class TrayContext : ApplicationContext
         // Once this copy is the installed one there is nowhere else to go;
         // starting it again would turn an unchanged file into a loop.
         var here = Environment.ProcessPath;
-        var atTheStanding = here is not null
+        var isInstalledCopy = here is not null
             && string.Equals(Path.GetFullPath(here), Path.GetFullPath(InstalledTray), StringComparison.OrdinalIgnoreCase);
         // Running as the installed copy with nothing newer means there is nothing to hand over to;
         // without this check the installed tray would start itself again and again.
-        if (here is null || !File.Exists(InstalledTray) || (atTheStanding && !InstalledCopyIsNewer))
+        if (here is null || !File.Exists(InstalledTray) || (isInstalledCopy && !InstalledCopyIsNewer))
             return;
         try
         {
